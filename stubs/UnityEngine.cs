@@ -179,8 +179,15 @@ namespace UnityEngine.Networking
                 error = e.Message;
                 return null;
             }
-            result = clip != null ? Result.Success : Result.DataProcessingError;
-            error = clip != null ? null : "not a RIFF/WAVE file with fmt and data chunks";
+            if (clip != null)
+            {
+                result = Result.Success;
+            }
+            else
+            {
+                result = Result.DataProcessingError;
+                error = "not a RIFF/WAVE file with fmt and data chunks";
+            }
             return null;
         }
 
