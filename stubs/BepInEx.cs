@@ -70,13 +70,13 @@ namespace BepInEx.Configuration
             foreach (string raw in File.ReadAllLines(path))
             {
                 string line = raw.Trim();
+                int eq = line.IndexOf('=');
                 if (line.StartsWith("[") && line.EndsWith("]"))
                 {
                     section = line.Substring(1, line.Length - 2).Trim();
                 }
-                else if (!line.StartsWith("#") && line.Contains('='))
+                else if (!line.StartsWith("#") && eq >= 0)
                 {
-                    int eq = line.IndexOf('=');
                     values[section + "." + line.Substring(0, eq).Trim()] = line.Substring(eq + 1).Trim();
                 }
             }
