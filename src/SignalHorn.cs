@@ -69,22 +69,28 @@ namespace SignalHorn
         }
 
         /// <summary>
-        /// Polls once per frame until the game creates ZRoutedRpc, then registers the handler once.
+        /// Polls once per frame until the game creates ZRoutedRpc, then registers the handler once on
+        /// each instance, as every joined session gets a new one.
         /// </summary>
         private IEnumerator RegisterRpcDelayed()
         {
-            // Ждем, пока ZRoutedRpc инициализируется Valheim
-            while (ZRoutedRpc.instance == null)
+            ZRoutedRpc registered = null;
+            while (true)
             {
-                yield return null;
+                // Ждем, пока ZRoutedRpc инициализируется Valheim
+                while (ZRoutedRpc.instance == null || ZRoutedRpc.instance == registered)
+                {
+                    yield return null;
+                }
+
+                // Регистрируем RPC на всех клиентах
+                registered = ZRoutedRpc.instance;
+                ZRoutedRpc.instance.Register<Vector3>(
+                    "RPC_SignalHorn_PlaySound",
+                    new Action<long, Vector3>(RPC_PlaySound));
+
+                Log.LogInfo("[SignalHorn] Сетевой RPC успешно зарегистрирован!");
             }
-
-            // Регистрируем RPC на всех клиентах
-            ZRoutedRpc.instance.Register<Vector3>(
-                "RPC_SignalHorn_PlaySound",
-                new Action<long, Vector3>(RPC_PlaySound));
-
-            Log.LogInfo("[SignalHorn] Сетевой RPC успешно зарегистрирован!");
         }
 
         private static void RPC_PlaySound(long sender, Vector3 position)

@@ -168,6 +168,13 @@ public class SignalHornTests : IDisposable
         Engine.Wait(0.6f);
         Engine.RunFrame(KeyCode.H);
         Assert.Contains("Play SignalHornAudioSource at (0.0, 0.0, 0.0)", Take());
+
+        // Another session brings a new routing instance, which needs the handler too.
+        Engine.Wait(7);
+        Join(0, 0, 0);
+        ZRoutedRpc.instance.Receive(42, "RPC_SignalHorn_PlaySound", new Vector3(200, 0, 0));
+        Engine.RunFrame();
+        Assert.Contains("Play SignalHornAudioSource at (200.0, 0.0, 0.0)", Take());
     }
 
     [Fact]
