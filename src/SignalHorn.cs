@@ -14,7 +14,7 @@ namespace SignalHorn
 {
     [BepInPlugin(PluginGuid, PluginName, PluginVersion)]
     [BepInProcess("valheim.exe")]
-    public class SignalHornPlugin : BepInEx.BaseUnityPlugin
+    public class SignalHornPlugin : BaseUnityPlugin
     {
         public const string PluginGuid = "com.signalhorn";
         public const string PluginName = "SignalHorn";
@@ -45,7 +45,7 @@ namespace SignalHorn
         private void Awake()
         {
             Instance = this;
-            Log = base.Logger;
+            Log = Logger;
 
             cfgHornKey = Config.Bind("General", "HornKey", KeyCode.H, "Клавиша, на которую дудим в рог");
             cfgHornItemName = Config.Bind("General", "HornItemName", "$item_tankard_anniversary", "Токен или ID префаба рога. Для Рога празднования: $item_tankard_anniversary или TankardAnniversary");
@@ -87,7 +87,7 @@ namespace SignalHorn
                 registered = ZRoutedRpc.instance;
                 ZRoutedRpc.instance.Register<Vector3>(
                     "RPC_SignalHorn_PlaySound",
-                    new Action<long, Vector3>(RPC_PlaySound));
+                    RPC_PlaySound);
 
                 Log.LogInfo("[SignalHorn] Сетевой RPC успешно зарегистрирован!");
             }
