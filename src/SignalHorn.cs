@@ -192,8 +192,8 @@ namespace SignalHorn
                 }
             }
 
-            // 3) В recovered custom data (слот AEI на бэлте и т.п.)
-            // м_customData хранит сериализованные String-данные дополнительного инвентаря,
+            // 3) В customData (слот AEI на бэлте и т.п.)
+            // m_customData хранит сериализованные String-данные дополнительного инвентаря,
             // но не сами ItemDrop.ItemData, поэтому ищем по подстроке в значении.
             if (p.m_customData != null)
             {
